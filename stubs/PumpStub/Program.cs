@@ -34,7 +34,7 @@ namespace PumpStub
             {
                 IPEndPoint sender = null;
                 byte[] request = udp.Receive(ref sender);
-                if (request.Length == 6 && Encoding.ASCII.GetString(request) == "SYDRAQ")
+                if (Encoding.ASCII.GetString(request) == "SYDRAQ")
                 {
                     // SYDRA, 'A', MAC, address, serial NUL-padded to 16 bytes: 32 bytes.
                     byte[] reply = Encoding.ASCII.GetBytes("SYDRAA")
