@@ -145,7 +145,15 @@ namespace QuaviRia
         private void PacketParseTimer_Elapsed(object state)
         {
             Console.WriteLine("in");
-            foreach (SyderaDiscovery packet in packetList)
+            // recv adds to packetList on the receive thread, so the batch is taken out under the
+            // lock, and replies that arrive while it is processed wait for the next batch.
+            List<SyderaDiscovery> batch;
+            lock (packetList)
+            {
+                batch = new List<SyderaDiscovery>(packetList);
+                packetList.Clear();
+            }
+            foreach (SyderaDiscovery packet in batch)
             {
                 if (packet != null)
                 {
@@ -193,9 +201,7 @@ namespace QuaviRia
                     });
                 }
             }
-            // The batch is discarded after processing. A device missing from the next broadcast
-            // round therefore stays listed until updated.
-            packetList.Clear();
+            // A device missing from the next broadcast round stays listed until updated.
             Console.WriteLine("out");
         }
         private void updateDev(Device newDev)
@@ -253,12 +259,15 @@ namespace QuaviRia
                 // unusable.
                 if (parsed && ed.ser[6] != '\0' && ed.ip[0] != 0)
                 {
-                    if (!packetList.Contains(ed))
+                    lock (packetList)
                     {
-                        packetList.Add(ed);
-                        // Each new packet restarts a one-shot 1 s timer, so a burst of replies is
-                        // processed in one batch after the network goes quiet.
-                        packetParseTimer.Change(1000, -1);
+                        if (!packetList.Contains(ed))
+                        {
+                            packetList.Add(ed);
+                            // Each new packet restarts a one-shot 1 s timer, so a burst of replies
+                            // is processed in one batch after the network goes quiet.
+                            packetParseTimer.Change(1000, -1);
+                        }
                     }
                 }
             }
@@ -505,7 +514,7 @@ namespace QuaviRia
             if (syncClient != null && !_connected)
             {
                 // The 3 s watchdog overlaps the 2750 ms client timeout. If the watchdog fires, it
-                // clears _connected and restarts the worker.
+                // clears _connected; it restarts the worker only if the worker is idle.
                 connectTimeout.Start();
 
                 try
@@ -630,6 +639,10 @@ namespace QuaviRia
                 if ((indices.Count - 1 != currentBox.Items.Count && pUnitIdx == 4005) || (indices.Count != currentBox.Items.Count && pUnitIdx != 4005))
                 {
                     _connected = false;
+                    // The reconnect rebuilds devList, so the compact view is expanded first, as
+                    // on a connection error.
+                    if (MainGrid.Visibility == Visibility.Collapsed)
+                        Button_Click("auto", null);
                     if (!connectWorker.IsBusy)
                     {
                         connectWorker.RunWorkerAsync();
@@ -638,7 +651,8 @@ namespace QuaviRia
                     return;
                 }
 
-                for (int i = 0; i < indices.Count; i++)
+                // With pUnitIdx 4005 the extra last index has no row and is skipped.
+                for (int i = 0; i < currentBox.Items.Count; i++)
                 {
                     if (indices[i].Contains(':'))
                     {
@@ -743,7 +757,13 @@ namespace QuaviRia
             // not add a request every 500 ms.
             if(oldstate != v) {
                 oldstate = v;
-                txt = syncClient.DownloadString("http://" + ip + "/!getErrStr");
+                // connectClient, as syncClient may be busy with the poll started before this
+                // call. If the request fails, the state table's text is shown.
+                try
+                {
+                    txt = connectClient.DownloadString("http://" + ip + "/!getErrStr");
+                }
+                catch { }
                 if(txt == "")
                 {
                     string stateText = (v >= 0 && v < states.Length) ? states[v] : v.ToString(CultureInfo.InvariantCulture);
@@ -829,14 +849,16 @@ namespace QuaviRia
             Console.WriteLine("Sync timeout!");
             _connected = false;
             syncWorker.CancelAsync();
-            syncWorker.RunWorkerAsync();
+            if (!syncWorker.IsBusy)
+                syncWorker.RunWorkerAsync();
         }
         private void ConnectTimeout_Elapsed(object sender, ElapsedEventArgs e)
         {
             Console.WriteLine("Connect timeout!");
             _connected = false;
             connectWorker.CancelAsync();
-            connectWorker.RunWorkerAsync();
+            if (!connectWorker.IsBusy)
+                connectWorker.RunWorkerAsync();
         }
 
         #endregion
