@@ -41,7 +41,7 @@ namespace QuaviRia
         SyderaDiscovery discovery;
         private ConcurrentBag<Device> devices;
         private ItemsControl currentBox;
-        private DispatcherTimer x, flashTimer, cleanUpTimer;
+        private DispatcherTimer discoveryTimer, flashTimer, cleanUpTimer;
         bool err = false, warn = false;
 
         private string devname = "";
@@ -113,10 +113,10 @@ namespace QuaviRia
 
             currentBox = devList;
 
-            x = new DispatcherTimer();
-            x.Tick += X_Tick;
-            x.Interval = new TimeSpan(0, 0, 15);
-            x.Start();
+            discoveryTimer = new DispatcherTimer();
+            discoveryTimer.Tick += DiscoveryTimer_Tick;
+            discoveryTimer.Interval = new TimeSpan(0, 0, 15);
+            discoveryTimer.Start();
 
             flashTimer = new DispatcherTimer();
             flashTimer.Tick += FlashTimer_Tick;
@@ -228,7 +228,7 @@ namespace QuaviRia
             });
         }
 
-        private void X_Tick(object sender, EventArgs e)
+        private void DiscoveryTimer_Tick(object sender, EventArgs e)
         {
             discovery.SendDiscoveryPacket();
         }
