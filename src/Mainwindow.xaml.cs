@@ -208,13 +208,13 @@ namespace QuaviRia
         {
             for (int i = 0; i < devices.Count; i++)
             {
-                Device dummyDev = devices.ElementAt(i);
-                if (dummyDev.Equals(newDev))
+                Device knownDev = devices.ElementAt(i);
+                if (knownDev.Equals(newDev))
                 {
-                    dummyDev.Serial = newDev.Serial;
-                    dummyDev.Name = newDev.Name;
-                    dummyDev.IP = newDev.IP;
-                    dummyDev.Status = "OK";
+                    knownDev.Serial = newDev.Serial;
+                    knownDev.Name = newDev.Name;
+                    knownDev.IP = newDev.IP;
+                    knownDev.Status = "OK";
                     return;
                 }
             }
@@ -240,16 +240,16 @@ namespace QuaviRia
             // check stops shorter packets from throwing on the index.
             if (bytes != null && bytes.Length > 5 && bytes[5] == 65)
             {
-                SyderaDiscovery ed = new SyderaDiscovery(true);
+                SyderaDiscovery packet = new SyderaDiscovery(true);
                 bool parsed;
                 try
                 {
-                    ed.parsePacket(bytes, 5);
+                    packet.parsePacket(bytes, 5);
                     // A packet is accepted only if it has at least 7 serial characters and a 4- or
                     // 16-byte address, enough for IPAddress. Anything that throws while parsing is
                     // dropped.
-                    parsed = ed.ser != null && ed.ser.Length > 6
-                        && ed.ip != null && (ed.ip.Length == 4 || ed.ip.Length == 16);
+                    parsed = packet.ser != null && packet.ser.Length > 6
+                        && packet.ip != null && (packet.ip.Length == 4 || packet.ip.Length == 16);
                 }
                 catch (Exception)
                 {
@@ -257,13 +257,13 @@ namespace QuaviRia
                 }
                 // A blank seventh serial character or a zero first address byte marks the reply as
                 // unusable.
-                if (parsed && ed.ser[6] != '\0' && ed.ip[0] != 0)
+                if (parsed && packet.ser[6] != '\0' && packet.ip[0] != 0)
                 {
                     lock (packetList)
                     {
-                        if (!packetList.Contains(ed))
+                        if (!packetList.Contains(packet))
                         {
-                            packetList.Add(ed);
+                            packetList.Add(packet);
                             // Each new packet restarts a one-shot 1 s timer, so a burst of replies
                             // is processed in one batch after the network goes quiet.
                             packetParseTimer.Change(1000, -1);
@@ -372,13 +372,13 @@ namespace QuaviRia
                     }
                     // Two tiles fit per row, so the row count is rounded up. For example, 5 values
                     // give 2.5, rounded to 3 rows, adding 180 px.
-                    double height = valString.Length / 2.0;
-                    int height1 = Convert.ToInt32(height);
-                    if (height1 < height)
+                    double rows = valString.Length / 2.0;
+                    int rowCount = Convert.ToInt32(rows);
+                    if (rowCount < rows)
                     {
-                        height1++;
+                        rowCount++;
                     }
-                    this.Height += height1 * 60;
+                    this.Height += rowCount * 60;
                     maxHeight = this.Height;
                 }
                 else
@@ -665,15 +665,15 @@ namespace QuaviRia
 
                         // Index i maps to row i, so rows must stay in the order the device
                         // reports. This is only valid because of the count check above.
-                        PumpValue temp = ((PumpValue)((ListBoxItem)currentBox.Items.GetItemAt(i)).Content);
+                        PumpValue tile = ((PumpValue)((ListBoxItem)currentBox.Items.GetItemAt(i)).Content);
                         // Pressure tiles are refreshed when pUnit has changed since they were
                         // built, so the unit label and conversion follow the device.
-                        if (temp.pressure && temp.pUnit != pUnit) {
-                            temp.pUnit = pUnit;
-                            temp.setUnit("mbar");
+                        if (tile.pressure && tile.pUnit != pUnit) {
+                            tile.pUnit = pUnit;
+                            tile.setUnit("mbar");
                         }
 
-                        temp.setValue(val[1]);
+                        tile.setValue(val[1]);
                     }
                 }
                 // Schedules the next poll, or a reconnect if a timeout cleared _connected
