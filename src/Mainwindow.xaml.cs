@@ -88,7 +88,6 @@ namespace QuaviRia
             syncWorker.WorkerSupportsCancellation = true;
             syncWorker.DoWork += syncWorker_DoWork;
             syncWorker.RunWorkerCompleted += syncWorker_Completed;
-            syncWorker.WorkerSupportsCancellation = true;
             connectWorker = new BackgroundWorker();
             connectWorker.DoWork += ConnectWorker_DoWork;
             connectWorker.RunWorkerCompleted += ConnectWorker_RunWorkerCompleted;
@@ -349,7 +348,6 @@ namespace QuaviRia
                     indices = new List<int>();
 
                     string[] valString = strindices.Split(':');
-                    int count = 0;
                     valString = valString.Distinct().ToArray();
 
                     foreach (string val in valString)
@@ -368,7 +366,6 @@ namespace QuaviRia
 
                         devList.Items.Add(elem);
                         minHeight += 15;
-                        count++;
                     }
                     // Two tiles fit per row, so the row count is rounded up. For example, 5 values
                     // give 2.5, rounded to 3 rows, adding 180 px.
@@ -392,36 +389,36 @@ namespace QuaviRia
                         switch (i)
                         {
                             case 0:
-                                tmpBox.index = int.Parse("2");
+                                tmpBox.index = 2;
                                 tmpBox.minTitle.Text = tmpBox.Title.Text = "Rotation Speed";
                                 tmpBox.setUnit("Hz");
                                 break;
                             case 1:
-                                tmpBox.index = int.Parse("4");
+                                tmpBox.index = 4;
                                 tmpBox.minTitle.Text = tmpBox.Title.Text = "Actual Power";
                                 tmpBox.Exponent = -1;
                                 tmpBox.setUnit("W");
                                 break;
                             case 2:
-                                tmpBox.index = int.Parse("5");
+                                tmpBox.index = 5;
                                 tmpBox.minTitle.Text = tmpBox.Title.Text = "Motor Current";
                                 tmpBox.Exponent = -1;
                                 tmpBox.setUnit("A");
                                 break;
                             case 3:
-                                tmpBox.index = int.Parse("20");
+                                tmpBox.index = 20;
                                 tmpBox.minTitle.Text = tmpBox.Title.Text = "Bearing Temp.";
                                 tmpBox.setUnit("°C");
                                 break;
                             case 4:
-                                tmpBox.index = int.Parse("72");
+                                tmpBox.index = 72;
                                 tmpBox.minTitle.Text = tmpBox.Title.Text = "Gauge 1";
                                 tmpBox.pressure = true;
                                 tmpBox.pUnit = pUnit;
                                 tmpBox.setUnit("mbar");
                                 break;
                             case 5:
-                                tmpBox.index = int.Parse("73");
+                                tmpBox.index = 73;
                                 tmpBox.minTitle.Text = tmpBox.Title.Text = "Gauge 2";
                                 tmpBox.pressure = true;
                                 tmpBox.pUnit = pUnit;
@@ -431,7 +428,7 @@ namespace QuaviRia
                         }
                         if (i % 2 == 1)
                         {
-                            this.Height += 60; ;
+                            this.Height += 60;
                         }
                         minHeight += 12;
 
@@ -536,7 +533,7 @@ namespace QuaviRia
                     strindices = syncClient.DownloadString("http://" + ip + "/!getMainIndices");
                     _connected = true;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     Console.WriteLine("no con");
                     _connected = false;
@@ -580,7 +577,7 @@ namespace QuaviRia
                     }
 
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     Console.WriteLine("no con sync");
                     _connected = false;
